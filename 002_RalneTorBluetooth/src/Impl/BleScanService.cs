@@ -95,6 +95,14 @@ namespace RalneTor.Bluetooth.Impl
             mDeviceWatcher.Start();
         }
 
+        private void StopBleDeviceScan()
+        {
+            if (mDeviceWatcher != null)
+            {
+                mDeviceWatcher.Stop();
+            }
+        }
+
         private void DeviceWatcher_Added(DeviceWatcher sender, DeviceInformation device)
         {
             Console.WriteLine($"Added {device.Id}{device.Name}");

@@ -1,10 +1,8 @@
 using RalneTor.Bluetooth;
-using RalneTor.Bluetooth.Entity;
 using RalneTor.Bluetooth.Interface;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;

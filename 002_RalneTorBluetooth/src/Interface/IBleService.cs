@@ -1,4 +1,3 @@
-using RalneTor.Bluetooth.Entity;
 using System.Threading.Tasks;
 
 namespace RalneTor.Bluetooth.Interface

@@ -176,7 +176,7 @@ namespace RalneTor.Bluetooth.Adapter
                 // isConnected is written as a quoted string from bool.ToString(), for example
                 // "isConnected":"True", not as a JSON boolean. Field values are inserted as they
                 // are, without escaping.
-                string json = "{\"id\":\"" + bleDeviceInfo.Id + "\",\"name\":\"" + bleDeviceInfo.Name + "\",\"macAddress\":\"" + bleDeviceInfo.MacAddress + "\",\"isConnected\":\"" + bleDeviceInfo.IsConnected.ToString() + "\"}";
+                string json = "{\"id\":\"" + bleDeviceInfo.Id + "\",\"name\":\"" + bleDeviceInfo.Name + "\",\"macAddress\":\"" + bleDeviceInfo.MacAddress + "\",\"isConnected\":\"" + bleDeviceInstances[deviceId].IsConnected().ToString() + "\"}";
                 return json;
             }
             // Returns null for an id that is not cached.

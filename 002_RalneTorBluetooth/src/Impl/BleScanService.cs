@@ -72,6 +72,8 @@ namespace RalneTor.Bluetooth.Impl
             {
                 scanBleDeviceTimer.Stop();
             }
+            // No rescan is scheduled once stopped; the next StartScan makes a new timer.
+            scanBleDeviceTimer = null;
             StopBleDeviceScan();
         }
 
@@ -253,8 +255,8 @@ namespace RalneTor.Bluetooth.Impl
                 Console.WriteLine("Ble Scan Stop!");
             }
 
-            // Restarting the timer here is what makes scanning periodic; StopScan stops the timer
-            // first, but this handler still rearms it when the stop completes.
+            // Restarting the timer here is what makes scanning periodic; after StopScan there is
+            // no timer to rearm.
             if (scanBleDeviceTimer != null)
             {
                 scanBleDeviceTimer.Start();

@@ -135,7 +135,9 @@ namespace RalneTor.Bluetooth.Impl
             if (mBleDevice != null)
             {
                 // 获取蓝牙设备的连接状态 *可以得到ConnectionStatusChanged事件*
+                mBleDevice.ConnectionStatusChanged -= OnBleConnectStatusChange;
                 mBleDevice.ConnectionStatusChanged += OnBleConnectStatusChange;
+                this.BleConnectState = mBleDevice.ConnectionStatus == BluetoothConnectionStatus.Connected ? BleConnectState.Connected : BleConnectState.Disconnected;
                 // 获取蓝牙 GattService 和 GattCharacteristic
                 if (await PrepareGattService()
                     && BleConnectState.Connected == BleConnectState
@@ -211,7 +213,7 @@ namespace RalneTor.Bluetooth.Impl
                 // TxGuid (手机端 -> 设备端)
                 if (BleDeviceInfo.BleUuid.TxGattServiceUuid != Guid.Empty)
                 {
-                    Console.WriteLine($"{TAG} | device {this.BleDeviceInfo.Id} | GetTXGattService {this.BleDeviceInfo.BleUuid.RxGattServiceUuid}");
+                    Console.WriteLine($"{TAG} | device {this.BleDeviceInfo.Id} | GetTXGattService {this.BleDeviceInfo.BleUuid.TxGattServiceUuid}");
                     var svc = await GetGattService(this.BleDeviceInfo.BleUuid.TxGattServiceUuid);
                     if (svc != null)
                     {
@@ -439,7 +441,8 @@ namespace RalneTor.Bluetooth.Impl
                 }
 
                 // Handler is attached before the descriptor write so no early notification is
-                // missed; repeated calls attach it again.
+                // missed; it is removed first, so repeated calls leave one subscription.
+                characteristic.ValueChanged -= CharacteristicValueChanged;
                 characteristic.ValueChanged += CharacteristicValueChanged;
 
                 int retryTimes = 0;
@@ -598,6 +601,7 @@ namespace RalneTor.Bluetooth.Impl
             // instance.
             this.RemoveBleConnectSeviceInstance(this.BleDeviceInfo);
             this.Removed?.Invoke(this, this);
+            this.BleDeviceInfo.OnRemoved();
         }
 
         private enum InitState

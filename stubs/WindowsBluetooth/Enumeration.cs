@@ -44,7 +44,9 @@ namespace Windows.Devices.Enumeration
         private readonly string aqsFilter;
 
         public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added;
+#pragma warning disable CS0067 // this stand-in reports no property changes
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Updated;
+#pragma warning restore CS0067
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Removed;
         public event TypedEventHandler<DeviceWatcher, object> EnumerationCompleted;
         public event TypedEventHandler<DeviceWatcher, object> Stopped;

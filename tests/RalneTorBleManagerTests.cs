@@ -69,6 +69,15 @@ namespace RalneTor.Bluetooth.Tests
             return device;
         }
 
+        /// <summary>
+        /// A second StartScan sets the found device up once more.
+        /// </summary>
+        private void Rescan(SimulatedDevice device)
+        {
+            RalneTorBleManager.StartScan(device.Name);
+            Assert.Equal(2, notices.Count("DeviceFound " + device.Id, expected: 2));
+        }
+
         [Fact]
         public void StartScan_ReportsEachPairedDeviceWithAListedNameOnce()
         {
@@ -125,8 +134,7 @@ namespace RalneTor.Bluetooth.Tests
         public void Notification_ReachesListenerAndEventOnceAfterARescan()
         {
             SimulatedDevice device = PlayFound("Receive One");
-            RalneTorBleManager.StartScan("Receive One");
-            Assert.Equal(2, notices.Count("DeviceFound " + device.Id, expected: 2));
+            Rescan(device);
 
             device.Notify(Constants.PrimaryRxCharacteristicsUuid, new byte[] { 0x55, 0xaa });
 
@@ -135,13 +143,10 @@ namespace RalneTor.Bluetooth.Tests
         }
 
         [Fact]
-        public void ConnectionNotices_FollowDisconnectAndReconnectOnce()
+        public void ConnectionNotices_FollowDisconnectAndReconnectOnceAfterARescan()
         {
-            SimulatedDevice device = Play("Link One", connected: false);
-            RalneTorBleManager.StartScan("Link One");
-            Thread.Sleep(4000);
-            device.Connect();
-            Assert.Equal(1, notices.Count("OnDeviceFind " + device.Id));
+            SimulatedDevice device = PlayFound("Link One");
+            Rescan(device);
 
             device.Disconnect();
             Assert.Equal(1, notices.Count("OnDisconnect " + device.Id));

@@ -2,6 +2,7 @@ using RalneTor.Bluetooth.Adapter;
 using RalneTor.Bluetooth.Interface;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using Windows.Devices.Bluetooth;
@@ -41,7 +42,7 @@ namespace RalneTor.Bluetooth.Tests
         /// <summary>
         /// Puts a device in range with the Primary channels, or with the old-mouse ones.
         /// </summary>
-        private SimulatedDevice Play(string name, bool oldMouse = false, bool paired = true, bool connected = true)
+        private SimulatedDevice Play(string name, bool oldMouse = false, bool paired = true, bool connected = true, GattCharacteristicProperties rx = GattCharacteristicProperties.Notify)
         {
             int n = Interlocked.Increment(ref played);
             string macAddress = "c0:00:00:00:00:" + n.ToString("x2");
@@ -49,12 +50,12 @@ namespace RalneTor.Bluetooth.Tests
             if (oldMouse)
             {
                 device.AddCharacteristic(Constants.OldMouseTxGattServiceUuid, Constants.OldMouseTxCharacteristicsUuid, GattCharacteristicProperties.Write)
-                    .AddCharacteristic(Constants.OldMouseRxGattServiceUuid, Constants.OldMouseRxCharacteristicsUuid, GattCharacteristicProperties.Notify);
+                    .AddCharacteristic(Constants.OldMouseRxGattServiceUuid, Constants.OldMouseRxCharacteristicsUuid, rx);
             }
             else
             {
                 device.AddCharacteristic(Constants.PrimaryGattServiceUuid, Constants.PrimaryTxCharacteristicsUuid, GattCharacteristicProperties.Write)
-                    .AddCharacteristic(Constants.PrimaryGattServiceUuid, Constants.PrimaryRxCharacteristicsUuid, GattCharacteristicProperties.Notify);
+                    .AddCharacteristic(Constants.PrimaryGattServiceUuid, Constants.PrimaryRxCharacteristicsUuid, rx);
             }
             devices.Add(device);
             device.EnterRange();
@@ -86,6 +87,7 @@ namespace RalneTor.Bluetooth.Tests
             SimulatedDevice unpaired = Play("Scan One", paired: false);
             SimulatedDevice otherName = Play("Scan Three");
             SimulatedDevice late = Play("Scan One", connected: false);
+            SimulatedDevice mute = Play("Scan One", rx: GattCharacteristicProperties.Write);
 
             RalneTorBleManager.StartScan("Scan One|Scan Two");
 
@@ -95,6 +97,7 @@ namespace RalneTor.Bluetooth.Tests
             Assert.Equal(0, notices.Count("OnDeviceFind " + unpaired.Id, 1000));
             Assert.Equal(0, notices.Count("OnDeviceFind " + otherName.Id, 1000));
             Assert.Equal(0, notices.Count("OnDeviceFind " + late.Id, 1000));
+            Assert.Equal(0, notices.Count("OnDeviceFind " + mute.Id, 0));
 
             late.Connect();
             Assert.Equal(1, notices.Count("OnDeviceFind " + late.Id));
@@ -171,6 +174,18 @@ namespace RalneTor.Bluetooth.Tests
             second.Disconnect();
             Assert.Equal(secondJson.Replace("True", "False"), RalneTorBleManager.GetBleDeviceInfo(second.Id));
             Assert.Null(RalneTorBleManager.GetBleDeviceInfo("BluetoothLE#unknown"));
+
+            // Read over and over while ten more devices are being set up on other threads.
+            for (int k = 0; k < 10; k++)
+            {
+                Play("List Many");
+            }
+            RalneTorBleManager.StartScan("List Many");
+            Stopwatch watch = Stopwatch.StartNew();
+            while (RalneTorBleManager.GetDevices().Length < 12 && watch.ElapsedMilliseconds < 20000)
+            {
+            }
+            Assert.Equal(12, RalneTorBleManager.GetDevices().Length);
         }
 
         [Fact]
@@ -190,6 +205,14 @@ namespace RalneTor.Bluetooth.Tests
             Assert.Same(record, removed.BleDeviceInfo);
             Assert.Equal(device.Id, removed.DeviceId);
             Assert.Null(RalneTorBleManager.GetBleDeviceInfo(device.Id));
+
+            // Back, gone and back again while being set up: the newer instance alone serves it.
+            device.EnterRange();
+            device.LeaveRange();
+            device.EnterRange();
+            Assert.Equal(3, notices.Count("OnDeviceFind " + device.Id, expected: 3));
+            device.Disconnect();
+            Assert.Equal(1, notices.Count("OnDisconnect " + device.Id));
         }
 
         [Fact]
@@ -204,6 +227,11 @@ namespace RalneTor.Bluetooth.Tests
             device.Notify(Constants.PrimaryRxCharacteristicsUuid, new byte[] { 1 });
             Assert.Equal(0, notices.Count("OnDataReceive " + device.Id + " 01", 1000));
             Assert.Equal(0, notices.Count("DataReceived " + device.Id + " 01", 0));
+
+            RalneTorBleManager.StartScan(device.Name);
+            Assert.Equal(2, notices.Count("OnDeviceFind " + device.Id, expected: 2));
+            device.Notify(Constants.PrimaryRxCharacteristicsUuid, new byte[] { 2 });
+            Assert.Equal(1, notices.Count("OnDataReceive " + device.Id + " 02"));
         }
     }
 }

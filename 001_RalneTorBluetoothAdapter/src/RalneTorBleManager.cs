@@ -3,6 +3,7 @@ using RalneTor.Bluetooth.Interface;
 using RalneTor.Common.Log;
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace RalneTor.Bluetooth.Adapter
@@ -18,6 +19,8 @@ namespace RalneTor.Bluetooth.Adapter
         private static readonly string TAG = "RalneTorBleManager";
         /// <summary>
         /// Ble设备实例
+        /// Every method that reads or changes it is synchronized, as device callbacks come on
+        /// background threads.
         /// </summary>
         private static Dictionary<string, IBleService> bleDeviceInstances = new Dictionary<string, IBleService>();
 
@@ -118,6 +121,7 @@ namespace RalneTor.Bluetooth.Adapter
         /// <param name="deviceId">设备ID</param>
         /// <param name="data">二进制数据</param>
         /// <returns>1 --- 发送成功，0 --- 设备未连接，-1 --- 设备不存在</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static int Write(string deviceId, byte[] data)
         {
             // Return codes: 1 means the data was handed to the device, 0 means the device is
@@ -145,6 +149,7 @@ namespace RalneTor.Bluetooth.Adapter
         /// 获取BLE设备列表信息
         /// </summary>
         /// <returns>BLE设备信息列表json</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string[] GetDevices()
         {
             if (bleDeviceInstances != null && bleDeviceInstances.Count > 0)
@@ -168,6 +173,7 @@ namespace RalneTor.Bluetooth.Adapter
         /// </summary>
         /// <param name="deviceId">设备ID</param>
         /// <returns>BLE设备信息json</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string GetBleDeviceInfo(string deviceId)
         {
             if (bleDeviceInstances.ContainsKey(deviceId))
@@ -186,6 +192,7 @@ namespace RalneTor.Bluetooth.Adapter
         /// <summary>
         /// 释放BLE资源
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void UnInit()
         {
             if (bleDeviceInstances != null && bleDeviceInstances.Count > 0)
@@ -252,6 +259,7 @@ namespace RalneTor.Bluetooth.Adapter
         /// </summary>
         /// <param name="sender">事件发起者</param>
         /// <param name="value">蓝牙设备初始化结果</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void OnInit(object sender, object value)
         {
             Console.WriteLine("{0} | OnInit. value={1}", TAG, value);
@@ -259,11 +267,16 @@ namespace RalneTor.Bluetooth.Adapter
             if ((bool)value)
             {
                 IBleService bleService = (IBleService)sender;
-                // A device found again after a rescan keeps the instance cached first. The new
-                // instance is still wired to events and still reported as found.
+                // A device found again with a new instance replaces the one cached first, which is
+                // released, so writes, notices and UnInit all go through the newer one.
                 if (!bleDeviceInstances.ContainsKey(bleService.GetBleDeviceInfo().Id))
                 {
                     bleDeviceInstances.Add(bleService.GetBleDeviceInfo().Id, bleService);
+                }
+                else if (bleDeviceInstances[bleService.GetBleDeviceInfo().Id] != bleService)
+                {
+                    bleDeviceInstances[bleService.GetBleDeviceInfo().Id].Dispose();
+                    bleDeviceInstances[bleService.GetBleDeviceInfo().Id] = bleService;
                 }
                 // Each handler is removed before it is added, so repeated Inited callbacks leave
                 // exactly one subscription per event and each notice fires once.
@@ -370,6 +383,7 @@ namespace RalneTor.Bluetooth.Adapter
         /// </summary>
         /// <param name="sender">事件发起者</param>
         /// <param name="value">BLE设备ID</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void OnRemove(object sender, object value)
         {
             if (sender != null)
@@ -380,6 +394,9 @@ namespace RalneTor.Bluetooth.Adapter
                 // The device leaves the cache before the notices are sent. By the time a listener
                 // handles OnRemove, GetBleDeviceInfo already returns null for that id.
                 bleDeviceInstances.Remove(bleService.GetBleDeviceInfo().Id);
+                // Released, so it sends no more notices once the device comes back as a new
+                // instance.
+                bleService.Dispose();
                 Task bleTask = new Task(() =>
                 {
                     bleListener?.OnRemove(bleService.GetBleDeviceInfo().Id);

@@ -28,7 +28,10 @@ namespace Windows.Devices.Bluetooth
             this.played = played;
         }
 
-        public BluetoothConnectionStatus ConnectionStatus { get; private set; }
+        public BluetoothConnectionStatus ConnectionStatus
+        {
+            get { return played.Status; }
+        }
 
         public event TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
 
@@ -38,31 +41,38 @@ namespace Windows.Devices.Bluetooth
         }
 
         /// <summary>
-        /// The one device object for that id, or null when no device with that id is in range.
+        /// A new device object for that id on each call, or null when no device with that id is in
+        /// range.
         /// </summary>
         public static Task<BluetoothLEDevice> FromIdAsync(string deviceId)
         {
-            return Task.FromResult(SimulatedDevice.Find(deviceId)?.Device);
+            return Task.FromResult(SimulatedDevice.Find(deviceId)?.Open());
         }
 
+        /// <summary>
+        /// New service objects on each call, each with its own characteristic objects.
+        /// </summary>
         public Task<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid serviceUuid, BluetoothCacheMode cacheMode)
         {
-            GattCommunicationStatus status = GattStatus();
-            List<GattDeviceService> services = played.Services.FindAll(s => status == GattCommunicationStatus.Success && s.Uuid == serviceUuid);
+            GattCommunicationStatus status = played.GattStatus();
+            List<GattDeviceService> services = new List<GattDeviceService>();
+            if (status == GattCommunicationStatus.Success && played.Characteristics.Exists(c => c.Service == serviceUuid))
+            {
+                services.Add(new GattDeviceService(played, serviceUuid));
+            }
             return Task.FromResult(new GattDeviceServicesResult { Status = status, Services = services });
         }
 
         /// <summary>
-        /// GATT requests reach the device only while it is connected.
+        /// Releases this object: it reports no more status changes.
         /// </summary>
-        internal GattCommunicationStatus GattStatus()
+        public void Dispose()
         {
-            return ConnectionStatus == BluetoothConnectionStatus.Connected ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable;
+            played.Close(this);
         }
 
-        internal void SetConnectionStatus(BluetoothConnectionStatus status)
+        internal void ReportConnectionStatus()
         {
-            ConnectionStatus = status;
             ConnectionStatusChanged?.Invoke(this, null);
         }
     }

@@ -40,23 +40,25 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public class GattDeviceService
     {
-        internal readonly BluetoothLEDevice Device;
-        internal readonly Guid Uuid;
+        internal readonly SimulatedDevice Played;
         internal readonly List<GattCharacteristic> Characteristics = new List<GattCharacteristic>();
         internal bool Released;
 
-        internal GattDeviceService(BluetoothLEDevice device, string deviceId, Guid uuid)
+        internal GattDeviceService(SimulatedDevice played, Guid uuid)
         {
-            Device = device;
-            DeviceId = deviceId;
-            Uuid = uuid;
+            Played = played;
+            DeviceId = played.Id;
+            foreach (var c in played.Characteristics.FindAll(c => c.Service == uuid))
+            {
+                Characteristics.Add(new GattCharacteristic(this, c.Characteristic, c.Properties));
+            }
         }
 
         public string DeviceId { get; }
 
         public Task<GattCharacteristicsResult> GetCharacteristicsForUuidAsync(Guid characteristicUuid, BluetoothCacheMode cacheMode)
         {
-            GattCommunicationStatus status = Device.GattStatus();
+            GattCommunicationStatus status = Played.GattStatus();
             List<GattCharacteristic> characteristics = Characteristics.FindAll(c => status == GattCommunicationStatus.Success && c.Uuid == characteristicUuid);
             return Task.FromResult(new GattCharacteristicsResult { Status = status, Characteristics = characteristics });
         }
@@ -73,9 +75,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public class GattCharacteristic
     {
         private readonly GattDeviceService service;
-        private bool notifying;
         internal readonly Guid Uuid;
-        internal byte[] Written;
 
         internal GattCharacteristic(GattDeviceService service, Guid uuid, GattCharacteristicProperties properties)
         {
@@ -90,28 +90,29 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public Task<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue clientCharacteristicConfigurationDescriptorValue)
         {
-            GattCommunicationStatus status = service.Device.GattStatus();
-            if (status == GattCommunicationStatus.Success)
+            GattCommunicationStatus status = service.Played.GattStatus();
+            if (status == GattCommunicationStatus.Success && clientCharacteristicConfigurationDescriptorValue == GattClientCharacteristicConfigurationDescriptorValue.Notify)
             {
-                notifying = clientCharacteristicConfigurationDescriptorValue == GattClientCharacteristicConfigurationDescriptorValue.Notify;
+                service.Played.Subscribe(this);
             }
             return Task.FromResult(status);
         }
 
         public Task<GattCommunicationStatus> WriteValueAsync(IBuffer value)
         {
-            GattCommunicationStatus status = service.Device.GattStatus();
+            GattCommunicationStatus status = service.Played.GattStatus();
             if (status == GattCommunicationStatus.Success)
             {
-                Written = new byte[value.Length];
-                DataReader.FromBuffer(value).ReadBytes(Written);
+                byte[] written = new byte[value.Length];
+                DataReader.FromBuffer(value).ReadBytes(written);
+                service.Played.Written[Uuid] = written;
             }
             return Task.FromResult(status);
         }
 
         internal void Notify(byte[] data)
         {
-            if (notifying && !service.Released && service.Device.GattStatus() == GattCommunicationStatus.Success)
+            if (!service.Released && service.Played.GattStatus() == GattCommunicationStatus.Success)
             {
                 DataWriter writer = new DataWriter();
                 writer.WriteBytes(data);

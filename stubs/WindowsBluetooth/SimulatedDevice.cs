@@ -12,8 +12,10 @@ namespace Windows.Devices.Bluetooth
     {
         private static readonly Dictionary<string, SimulatedDevice> inRange = new Dictionary<string, SimulatedDevice>();
         private readonly string macAddress;
-        internal readonly BluetoothLEDevice Device;
-        internal readonly List<GattDeviceService> Services = new List<GattDeviceService>();
+        private readonly List<BluetoothLEDevice> opened = new List<BluetoothLEDevice>();
+        private readonly List<GattCharacteristic> subscribed = new List<GattCharacteristic>();
+        internal readonly List<(Guid Service, Guid Characteristic, GattCharacteristicProperties Properties)> Characteristics = new List<(Guid, Guid, GattCharacteristicProperties)>();
+        internal readonly Dictionary<Guid, byte[]> Written = new Dictionary<Guid, byte[]>();
 
         public SimulatedDevice(string id, string name, string macAddress, bool isPaired, bool isConnected)
         {
@@ -21,29 +23,20 @@ namespace Windows.Devices.Bluetooth
             Name = name;
             IsPaired = isPaired;
             this.macAddress = macAddress;
-            Device = new BluetoothLEDevice(this);
-            if (isConnected)
-            {
-                Device.SetConnectionStatus(BluetoothConnectionStatus.Connected);
-            }
+            Status = isConnected ? BluetoothConnectionStatus.Connected : BluetoothConnectionStatus.Disconnected;
         }
 
         public string Id { get; }
         public string Name { get; }
         public bool IsPaired { get; }
+        internal BluetoothConnectionStatus Status { get; private set; }
 
         /// <summary>
-        /// Gives the device a characteristic, in the service with that uuid (made on first use).
+        /// Gives the device a characteristic, in the service with that uuid.
         /// </summary>
         public SimulatedDevice AddCharacteristic(Guid serviceUuid, Guid characteristicUuid, GattCharacteristicProperties properties)
         {
-            GattDeviceService service = Services.Find(s => s.Uuid == serviceUuid);
-            if (service == null)
-            {
-                service = new GattDeviceService(Device, Id, serviceUuid);
-                Services.Add(service);
-            }
-            service.Characteristics.Add(new GattCharacteristic(service, characteristicUuid, properties));
+            Characteristics.Add((serviceUuid, characteristicUuid, properties));
             return this;
         }
 
@@ -67,20 +60,28 @@ namespace Windows.Devices.Bluetooth
 
         public void Connect()
         {
-            Device.SetConnectionStatus(BluetoothConnectionStatus.Connected);
+            SetStatus(BluetoothConnectionStatus.Connected);
         }
 
         public void Disconnect()
         {
-            Device.SetConnectionStatus(BluetoothConnectionStatus.Disconnected);
+            SetStatus(BluetoothConnectionStatus.Disconnected);
         }
 
         /// <summary>
-        /// Sends a notification; it reaches the client only once it has asked for notifications.
+        /// Sends a notification to each characteristic object that has asked for notifications.
         /// </summary>
         public void Notify(Guid characteristicUuid, byte[] data)
         {
-            Characteristic(characteristicUuid).Notify(data);
+            GattCharacteristic[] characteristics;
+            lock (subscribed)
+            {
+                characteristics = subscribed.FindAll(c => c.Uuid == characteristicUuid).ToArray();
+            }
+            foreach (GattCharacteristic characteristic in characteristics)
+            {
+                characteristic.Notify(data);
+            }
         }
 
         /// <summary>
@@ -88,7 +89,7 @@ namespace Windows.Devices.Bluetooth
         /// </summary>
         public byte[] Received(Guid characteristicUuid)
         {
-            return Characteristic(characteristicUuid).Written;
+            return Written.TryGetValue(characteristicUuid, out byte[] data) ? data : null;
         }
 
         internal static SimulatedDevice Find(string id)
@@ -107,6 +108,43 @@ namespace Windows.Devices.Bluetooth
             }
         }
 
+        internal BluetoothLEDevice Open()
+        {
+            BluetoothLEDevice device = new BluetoothLEDevice(this);
+            lock (opened)
+            {
+                opened.Add(device);
+            }
+            return device;
+        }
+
+        internal void Close(BluetoothLEDevice device)
+        {
+            lock (opened)
+            {
+                opened.Remove(device);
+            }
+        }
+
+        internal void Subscribe(GattCharacteristic characteristic)
+        {
+            lock (subscribed)
+            {
+                if (!subscribed.Contains(characteristic))
+                {
+                    subscribed.Add(characteristic);
+                }
+            }
+        }
+
+        /// <summary>
+        /// GATT requests reach the device only while it is connected.
+        /// </summary>
+        internal GattCommunicationStatus GattStatus()
+        {
+            return Status == BluetoothConnectionStatus.Connected ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable;
+        }
+
         internal DeviceInformation Information()
         {
             return new DeviceInformation
@@ -117,14 +155,26 @@ namespace Windows.Devices.Bluetooth
                 Properties = new Dictionary<string, object>
                 {
                     { "System.Devices.Aep.DeviceAddress", macAddress },
-                    { "System.Devices.Aep.IsConnected", Device.ConnectionStatus == BluetoothConnectionStatus.Connected }
+                    { "System.Devices.Aep.IsConnected", Status == BluetoothConnectionStatus.Connected }
                 }
             };
         }
 
-        private GattCharacteristic Characteristic(Guid uuid)
+        /// <summary>
+        /// Each open device object reports the change.
+        /// </summary>
+        private void SetStatus(BluetoothConnectionStatus status)
         {
-            return Services.SelectMany(s => s.Characteristics).First(c => c.Uuid == uuid);
+            BluetoothLEDevice[] devices;
+            Status = status;
+            lock (opened)
+            {
+                devices = opened.ToArray();
+            }
+            foreach (BluetoothLEDevice device in devices)
+            {
+                device.ReportConnectionStatus();
+            }
         }
     }
 }

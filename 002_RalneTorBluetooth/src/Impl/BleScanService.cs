@@ -49,6 +49,8 @@ namespace RalneTor.Bluetooth.Impl
                 mdProductArr = ScanDeviceName.Split('|');
             }
 
+            // A timer from an earlier StartScan schedules no more scans.
+            scanBleDeviceTimer?.Stop();
             scanBleDeviceTimer = new System.Timers.Timer(ScanInterval);
             // One-shot timer: it is restarted from DeviceWatcher_Stopped, so the next scan is only
             // scheduled after the previous one ends.
@@ -142,8 +144,8 @@ namespace RalneTor.Bluetooth.Impl
 
 
                         // Raised on a pool thread, so handlers must not assume the caller's
-                        // thread.
-                        Added.Invoke(this, bleDevice);
+                        // thread; skipped if no one listens any more.
+                        Added?.Invoke(this, bleDevice);
                     }).Start();
                 }
 
@@ -230,16 +232,20 @@ namespace RalneTor.Bluetooth.Impl
             Logging.i(TAG, $"ble device {deviceInfoUpdate.Id} removed.  ");
             Console.WriteLine("Removed {0}", deviceInfoUpdate.Id);
             // Removal of an untracked id is ignored; a tracked one is told to remove before being
-            // dropped, so a later Added builds a fresh service.
-            if (bledeviceInfoInstancesDic.ContainsKey(deviceInfoUpdate.Id))
+            // dropped, so a later Added builds a fresh service. Holds the lock that
+            // GetBleServiceInstance takes.
+            lock (typeof(BleScanService))
             {
-                RalneTor.Bluetooth.Interface.IBleService bleService = bledeviceInfoInstancesDic[deviceInfoUpdate.Id];
-                if (bleService != null)
+                if (bledeviceInfoInstancesDic.ContainsKey(deviceInfoUpdate.Id))
                 {
-                    bleService.Remove();
+                    RalneTor.Bluetooth.Interface.IBleService bleService = bledeviceInfoInstancesDic[deviceInfoUpdate.Id];
+                    if (bleService != null)
+                    {
+                        bleService.Remove();
+                    }
+                    
+                    bledeviceInfoInstancesDic.Remove(deviceInfoUpdate.Id);
                 }
-                
-                bledeviceInfoInstancesDic.Remove(deviceInfoUpdate.Id);
             }
 
            

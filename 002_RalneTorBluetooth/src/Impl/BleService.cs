@@ -24,14 +24,14 @@ namespace RalneTor.Bluetooth.Impl
         private readonly int E_DEVICE_NOT_AVAILABLE = unchecked((int)0x800710DF);
 
         /// <summary>
-        /// Keyed by BleDeviceInfo, so lookup relies on that type's equality; the dictionary is not
-        /// locked, so callers on different threads can race on it.
+        /// Keyed by BleDeviceInfo, so lookup relies on that type's equality; locked on itself, as
+        /// callers come on different threads.
         /// </summary>
         private static Dictionary<BleDeviceInfo, BleService> bleServiceDic = new Dictionary<BleDeviceInfo, BleService>();
 
         /// <summary>
-        /// Caches are keyed by UUID only and never cleared, so after a reconnect the same GATT
-        /// objects are handed out again.
+        /// Caches are keyed by UUID only and cleared only by Dispose, so after a reconnect the same
+        /// GATT objects are handed out again.
         /// </summary>
         private Dictionary<Guid, GattDeviceService> gattDeviceServiceDic = new Dictionary<Guid, GattDeviceService>();
         private Dictionary<Guid, GattCharacteristic> gattCharacteristicDic = new Dictionary<Guid, GattCharacteristic>();
@@ -113,13 +113,16 @@ namespace RalneTor.Bluetooth.Impl
             {
                 return null;
             }
-            if (bleServiceDic.ContainsKey(bleDeviceInfo))
+            lock (bleServiceDic)
             {
-                return bleServiceDic[bleDeviceInfo];
+                if (bleServiceDic.ContainsKey(bleDeviceInfo))
+                {
+                    return bleServiceDic[bleDeviceInfo];
+                }
+                var ret = new BleService(bleDeviceInfo);
+                bleServiceDic.Add(bleDeviceInfo, ret);
+                return ret;
             }
-            var ret = new BleService(bleDeviceInfo);
-            bleServiceDic.Add(bleDeviceInfo, ret);
-            return ret;
         }
 
         /// <summary>
@@ -131,7 +134,10 @@ namespace RalneTor.Bluetooth.Impl
         {
             System.Console.WriteLine($"{DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff")} | create BleService . deviceId={this.BleDeviceInfo.Id}");
             RalneTor.Common.Log.Logging.i(TAG, $"create BleService . deviceId={this.BleDeviceInfo.Id}");
-            this.mBleDevice = await BluetoothLEDevice.FromIdAsync(this.BleDeviceInfo.Id);
+            BluetoothLEDevice bleDevice = await BluetoothLEDevice.FromIdAsync(this.BleDeviceInfo.Id);
+            // The device object of an earlier Init is released, so only the newest one reports.
+            ReleaseBleDevice();
+            this.mBleDevice = bleDevice;
             if (mBleDevice != null)
             {
                 // 获取蓝牙设备的连接状态 *可以得到ConnectionStatusChanged事件*
@@ -206,7 +212,7 @@ namespace RalneTor.Bluetooth.Impl
         private async Task<bool> PrepareGattService()
         {
             // Starts true, so an empty Tx and Rx service UUID counts as success; an exception
-            // keeps whatever value ret had when it was thrown.
+            // fails it.
             var ret = true;
             try
             {
@@ -243,6 +249,7 @@ namespace RalneTor.Bluetooth.Impl
             {
                 Console.WriteLine($"{TAG} device {this.BleDeviceInfo.Id} PrepareGattService error. exception={e.Message}");
                 Common.Log.Logging.e(TAG, $"device {this.BleDeviceInfo.Id} PrepareGattService error. exception={e.Message}");
+                ret = false;
             }
 
             if (ret)
@@ -264,9 +271,12 @@ namespace RalneTor.Bluetooth.Impl
 
         private void RemoveBleConnectSeviceInstance(BleDeviceInfo bleDeviceInfo)
         {
-            if (bleServiceDic.ContainsKey(bleDeviceInfo))
+            lock (bleServiceDic)
             {
-                bleServiceDic.Remove(bleDeviceInfo);
+                if (bleServiceDic.ContainsKey(bleDeviceInfo))
+                {
+                    bleServiceDic.Remove(bleDeviceInfo);
+                }
             }
         }
         /// <summary>
@@ -430,7 +440,7 @@ namespace RalneTor.Bluetooth.Impl
             if (characteristic != null)
             {
                 // Notify bit must be set; the exception is thrown out to PrepareGattService, whose
-                // catch keeps ret as set so far.
+                // catch fails the setup.
                 if (0 == (int)((int)characteristic.CharacteristicProperties &
                     (int)GattCharacteristicProperties.Notify))
                 {
@@ -477,6 +487,7 @@ namespace RalneTor.Bluetooth.Impl
                         {
                             // Device gone: drop the handle, report Disconnected, and start a fresh
                             // Init after 100 ms.
+                            ReleaseBleDevice();
                             mBleDevice = null;
                             Disconnected?.Invoke(this, true);
                             System.Threading.Thread.Sleep(100);
@@ -563,8 +574,9 @@ namespace RalneTor.Bluetooth.Impl
         }
 
         /// <summary>
-        /// Disposes the cached services and drops all event subscribers; always returns 1. The
-        /// instance stays registered unless Remove is called.
+        /// Disposes and forgets the cached services, releases the device object, cancels a pending
+        /// Connected and drops all event subscribers; always returns 1. The instance stays
+        /// registered unless Remove is called, and a later Init sets it up again.
         /// </summary>
         public int Dispose()
         {
@@ -583,6 +595,10 @@ namespace RalneTor.Bluetooth.Impl
             {
                 Common.Log.Logging.e(TAG, $"device {this.BleDeviceInfo.Id}  release error.  exception={e.Message}");
             }
+            gattDeviceServiceDic.Clear();
+            ReleaseBleDevice();
+            mBleDevice = null;
+            connectListener.Stop();
             // Subtracting a delegate from itself removes every handler, leaving the event null.
             this.Inited -= this.Inited;
             this.DataReceived -= this.DataReceived;
@@ -590,6 +606,18 @@ namespace RalneTor.Bluetooth.Impl
             this.Connected -= this.Connected;
             this.Removed -= this.Removed;
             return 1;
+        }
+
+        /// <summary>
+        /// Stops the device object's status reports and releases it.
+        /// </summary>
+        private void ReleaseBleDevice()
+        {
+            if (mBleDevice != null)
+            {
+                mBleDevice.ConnectionStatusChanged -= OnBleConnectStatusChange;
+                mBleDevice.Dispose();
+            }
         }
 
         /// <summary>

@@ -597,7 +597,6 @@ namespace RalneTor.Bluetooth.Impl
             }
             gattDeviceServiceDic.Clear();
             ReleaseBleDevice();
-            mBleDevice = null;
             connectListener.Stop();
             // Subtracting a delegate from itself removes every handler, leaving the event null.
             this.Inited -= this.Inited;
@@ -609,7 +608,7 @@ namespace RalneTor.Bluetooth.Impl
         }
 
         /// <summary>
-        /// Stops the device object's status reports and releases it.
+        /// Stops the device object's status reports, releases it and drops the handle.
         /// </summary>
         private void ReleaseBleDevice()
         {
@@ -617,6 +616,7 @@ namespace RalneTor.Bluetooth.Impl
             {
                 mBleDevice.ConnectionStatusChanged -= OnBleConnectStatusChange;
                 mBleDevice.Dispose();
+                mBleDevice = null;
             }
         }
 

@@ -360,19 +360,19 @@ namespace RalneTor.Bluetooth.Adapter
         /// Passes each received buffer to both the listener and the event under the sender's id.
         /// The same array is shared by both receivers.
         /// </summary>
-        private static void OnReceive(object sender, byte[] pData)
+        private static void OnReceive(object sender, byte[] data)
         {
             if (sender != null)
             {
                 IBleService bleService = (IBleService)sender;
                 Task bleTask = new Task(() =>
                 {
-                    bleListener?.OnDataReceive(bleService.GetBleDeviceInfo().Id, pData);
+                    bleListener?.OnDataReceive(bleService.GetBleDeviceInfo().Id, data);
                 });
                 bleTask.Start();
                 Task eventTask = new Task(() =>
                 {
-                    DataReceived?.Invoke(bleService.GetBleDeviceInfo().Id, pData);
+                    DataReceived?.Invoke(bleService.GetBleDeviceInfo().Id, data);
                 });
                 eventTask.Start();
             }

@@ -14,29 +14,29 @@ namespace RalneTor.Bluetooth
         static BleUuidFactory()
         {
             BleUuidInstancesDic = new Dictionary<String, BleUuid>();
-            BleUuid bleUuid1 = new BleUuid()
+            BleUuid oldMouseUuid = new BleUuid()
             {
                 TxGattServiceUuid = Constants.OldMouseTxGattServiceUuid,
                 TxCharacteristicsUuid = Constants.OldMouseTxCharacteristicsUuid,
                 RxGattServiceUuid = Constants.OldMouseRxGattServiceUuid,
                 RxCharacteristicsUuid = Constants.OldMouseRxCharacteristicsUuid
             };
-            BleUuidInstancesDic.Add("lorriRoMouse Pro", bleUuid1);
-            BleUuidInstancesDic.Add("lorriRoMouse Lite", bleUuid1);
-            BleUuidInstancesDic.Add("lorriRoMouse", bleUuid1);
-            BleUuidInstancesDic.Add("old", bleUuid1);
+            BleUuidInstancesDic.Add("lorriRoMouse Pro", oldMouseUuid);
+            BleUuidInstancesDic.Add("lorriRoMouse Lite", oldMouseUuid);
+            BleUuidInstancesDic.Add("lorriRoMouse", oldMouseUuid);
+            BleUuidInstancesDic.Add("old", oldMouseUuid);
 
 
-            BleUuid bleUuid2 = new BleUuid()
+            BleUuid primaryUuid = new BleUuid()
             {
                 TxGattServiceUuid = Constants.PrimaryGattServiceUuid,
                 TxCharacteristicsUuid = Constants.PrimaryTxCharacteristicsUuid,
                 RxGattServiceUuid = Constants.PrimaryGattServiceUuid,
                 RxCharacteristicsUuid = Constants.PrimaryRxCharacteristicsUuid
             };
-            BleUuidInstancesDic.Add("lorriRo KD101", bleUuid2);
-            BleUuidInstancesDic.Add("default", bleUuid2);
-            BleUuidInstancesDic.Add("new", bleUuid2);
+            BleUuidInstancesDic.Add("lorriRo KD101", primaryUuid);
+            BleUuidInstancesDic.Add("default", primaryUuid);
+            BleUuidInstancesDic.Add("new", primaryUuid);
 
             BleUuid ZeusUuid = new BleUuid()
             {

@@ -27,7 +27,7 @@ namespace RalneTor.Bluetooth.Impl
         /// Static, so devices already found are reused across instances and rescans; keyed by
         /// device id.
         /// </summary>
-        private static Dictionary<string, Interface.IBleService> bledeviceInfoInstancesDic = new Dictionary<string, Interface.IBleService>();
+        private static Dictionary<string, Interface.IBleService> bleServiceInstancesDic = new Dictionary<string, Interface.IBleService>();
 
         private string ScanDeviceName { get; set; }
         private string[] mdProductArr;
@@ -181,7 +181,7 @@ namespace RalneTor.Bluetooth.Impl
         {
             if (device != null && !String.IsNullOrEmpty(device.Id))
             {
-                if (!bledeviceInfoInstancesDic.ContainsKey(device.Id))
+                if (!bleServiceInstancesDic.ContainsKey(device.Id))
                 {
                     BleDeviceInfo bleDeviceInfo = new BleDeviceInfo
                     {
@@ -189,12 +189,12 @@ namespace RalneTor.Bluetooth.Impl
                         Name = device.Name,
                         IsPaired = device.Pairing.IsPaired
                     };
-                    var propertieMap = device.Properties;
-                    if (propertieMap != null)
+                    var propertyMap = device.Properties;
+                    if (propertyMap != null)
                     {
                         // A missing or non-bool value counts as not connected.
-                        bleDeviceInfo.IsConnected = (bool?)propertieMap["System.Devices.Aep.IsConnected"] == true;
-                        bleDeviceInfo.MacAddress = (String)propertieMap["System.Devices.Aep.DeviceAddress"];
+                        bleDeviceInfo.IsConnected = (bool?)propertyMap["System.Devices.Aep.IsConnected"] == true;
+                        bleDeviceInfo.MacAddress = (String)propertyMap["System.Devices.Aep.DeviceAddress"];
 
                     }
 
@@ -203,7 +203,7 @@ namespace RalneTor.Bluetooth.Impl
                     {
                         // A null service is not cached, so the device is retried on the next
                         // Added.
-                        bledeviceInfoInstancesDic.Add(device.Id, bleService);
+                        bleServiceInstancesDic.Add(device.Id, bleService);
                     }
 
 
@@ -214,7 +214,7 @@ namespace RalneTor.Bluetooth.Impl
                 {
                     // A device seen again returns the cached service, so Added may fire again for
                     // the same instance.
-                    return bledeviceInfoInstancesDic[device.Id];
+                    return bleServiceInstancesDic[device.Id];
 
                 }
             }
@@ -236,15 +236,15 @@ namespace RalneTor.Bluetooth.Impl
             // GetBleServiceInstance takes.
             lock (typeof(BleScanService))
             {
-                if (bledeviceInfoInstancesDic.ContainsKey(deviceInfoUpdate.Id))
+                if (bleServiceInstancesDic.ContainsKey(deviceInfoUpdate.Id))
                 {
-                    RalneTor.Bluetooth.Interface.IBleService bleService = bledeviceInfoInstancesDic[deviceInfoUpdate.Id];
+                    RalneTor.Bluetooth.Interface.IBleService bleService = bleServiceInstancesDic[deviceInfoUpdate.Id];
                     if (bleService != null)
                     {
                         bleService.Remove();
                     }
                     
-                    bledeviceInfoInstancesDic.Remove(deviceInfoUpdate.Id);
+                    bleServiceInstancesDic.Remove(deviceInfoUpdate.Id);
                 }
             }
 

@@ -93,7 +93,7 @@ namespace RalneTor.Bluetooth.Impl
             {
                 AutoReset = false
             };
-            connectListener.Elapsed += (sender1, e1) =>
+            connectListener.Elapsed += (sender, e) =>
             {
                 // 经实际观察，此时可能仍处于断开状态
                 if (BleConnectState == BleConnectState.Connected)
@@ -263,13 +263,13 @@ namespace RalneTor.Bluetooth.Impl
                 Common.Log.Logging.e(TAG, $"device {this.BleDeviceInfo.Id} PrepareGattService fail. ");
                 // On failure the instance leaves the registry, so the next GetBleConnectService
                 // builds a fresh one.
-                this.RemoveBleConnectSeviceInstance(this.BleDeviceInfo);
+                this.RemoveBleConnectServiceInstance(this.BleDeviceInfo);
             }
 
             return ret;
         }
 
-        private void RemoveBleConnectSeviceInstance(BleDeviceInfo bleDeviceInfo)
+        private void RemoveBleConnectServiceInstance(BleDeviceInfo bleDeviceInfo)
         {
             lock (bleServiceDic)
             {
@@ -627,7 +627,7 @@ namespace RalneTor.Bluetooth.Impl
         {
             // Unregisters first so Removed handlers calling GetBleConnectService receive a new
             // instance.
-            this.RemoveBleConnectSeviceInstance(this.BleDeviceInfo);
+            this.RemoveBleConnectServiceInstance(this.BleDeviceInfo);
             this.Removed?.Invoke(this, this);
             this.BleDeviceInfo.OnRemoved();
         }

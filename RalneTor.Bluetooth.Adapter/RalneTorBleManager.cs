@@ -182,8 +182,7 @@ namespace RalneTor.Bluetooth.Adapter
                 // isConnected is written as a quoted string from bool.ToString(), for example
                 // "isConnected":"True", not as a JSON boolean. Field values are inserted as they
                 // are, without escaping.
-                string json = "{\"id\":\"" + bleDeviceInfo.Id + "\",\"name\":\"" + bleDeviceInfo.Name + "\",\"macAddress\":\"" + bleDeviceInfo.MacAddress + "\",\"isConnected\":\"" + bleDeviceInstances[deviceId].IsConnected().ToString() + "\"}";
-                return json;
+                return "{\"id\":\"" + bleDeviceInfo.Id + "\",\"name\":\"" + bleDeviceInfo.Name + "\",\"macAddress\":\"" + bleDeviceInfo.MacAddress + "\",\"isConnected\":\"" + bleDeviceInstances[deviceId].IsConnected().ToString() + "\"}";
             }
             // Returns null for an id that is not cached.
             return null;

@@ -55,7 +55,7 @@ namespace RalneTor.Bluetooth.Impl
             // One-shot timer: it is restarted from DeviceWatcher_Stopped, so the next scan is only
             // scheduled after the previous one ends.
             scanBleDeviceTimer.AutoReset = false;
-            scanBleDeviceTimer.Elapsed += new System.Timers.ElapsedEventHandler(ScanBleTimerHandler);
+            scanBleDeviceTimer.Elapsed += ScanBleTimerHandler;
 
             this.isPaired = isPaired;
 

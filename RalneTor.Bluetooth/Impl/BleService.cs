@@ -441,8 +441,8 @@ namespace RalneTor.Bluetooth.Impl
             {
                 // Notify bit must be set; the exception is thrown out to PrepareGattService, whose
                 // catch fails the setup.
-                if (0 == (int)((int)characteristic.CharacteristicProperties &
-                    (int)GattCharacteristicProperties.Notify))
+                if (0 == (characteristic.CharacteristicProperties &
+                    GattCharacteristicProperties.Notify))
                 {
                     const int GATT_REMOTE_NOT_SUPPORTED = unchecked((int)0x80650003);
                     throw new Exception("Characteristic doesn't support subscribe for notification",
